@@ -1,0 +1,8 @@
+/*
+ * Holds an immutable feedback draft: an Id with its content and contact text.
+ */
+using System.Text.Json;
+
+namespace JijianLuping.Desktop;
+
+internal sealed record FeedbackDraft(string Id, string Content, string Contact);
