@@ -30,7 +30,7 @@ internal sealed record CliOptions
     /// </summary>
     public uint? Bitrate { get; init; }
     public bool CaptureCursor { get; init; } = true;
-    public AudioSources Audio { get; init; } = AudioSources.Both;
+    public AudioSources Audio { get; init; } = AudioSources.SystemAndMicrophone;
     /// <summary>本次录制是否参与匿名使用统计（默认开启）。</summary>
     public bool Analytics { get; init; } = true;
     /// <summary>覆盖所用的配置文件目录。</summary>
@@ -69,7 +69,7 @@ internal sealed record CliOptions
                         {
                             "system" or "sys" => AudioSources.System,
                             "mic" => AudioSources.Microphone,
-                            "all" or "both" => AudioSources.Both,
+                            "all" or "both" => AudioSources.SystemAndMicrophone,
                             "off" or "none" => AudioSources.None,
                             _ => throw new ArgumentException("--audio 只能是 system/mic/both/none。")
                         } };

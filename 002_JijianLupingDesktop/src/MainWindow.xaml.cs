@@ -133,7 +133,7 @@ public partial class MainWindow : Window
         if (selected is not null && list.All(d => d.Id != selected))
             list.Add(new AudioDeviceInfo(selected, "之前选择的设备（未连接，请重新选择）"));
         box.ItemsSource = list;
-        box.SelectedItem = list.First(d => d.Id == selected);
+        box.SelectedItem = list.FirstOrDefault(d => d.Id == selected);
     }
 
     async void RefreshAudioDevices(object sender, RoutedEventArgs e)

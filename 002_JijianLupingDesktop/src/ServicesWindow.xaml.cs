@@ -9,6 +9,7 @@
 using JijianLuping.Core.Analytics;
 using JijianLuping.Core.Services;
 using System.Diagnostics;
+using System.IO;
 using System.Windows;
 using System.Linq;
 using System.Net.Http;

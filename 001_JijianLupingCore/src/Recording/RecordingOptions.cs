@@ -10,7 +10,7 @@ namespace JijianLuping.Core.Recording;
 /// <param name="Duration">null 表示直到 Ctrl+C / 调用 Stop()</param>
 internal sealed record RecordingOptions(GraphicsCaptureItem Item,
                                         string OutputPath,
-                                        AudioSources Audio = AudioSources.Both,
+                                        AudioSources Audio = AudioSources.SystemAndMicrophone,
                                         uint Fps = 30,
                                         uint? Bitrate = null,
                                         bool CaptureCursor = true,
