@@ -136,8 +136,9 @@ internal sealed class CameraWindow : Window
             _capture.Dispose();
             _allowClose = true;
             // This runs the Closing handler again, and because _allowClose is now true, the window
-            // really closes.
-            Close();
+            // really closes. It is posted, since WPF refuses Close while this close is still under
+            // way, which is the case when no await above yielded.
+            Dispatcher.BeginInvoke(Close);
         };
     }
 
