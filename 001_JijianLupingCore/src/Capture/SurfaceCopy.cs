@@ -34,7 +34,8 @@ internal static class SurfaceCopy
         {
             var box = new Box(region.X, region.Y, 0,
                 Math.Min(region.X + width, (int)size.Width), Math.Min(region.Y + height, (int)size.Height), 1);
-            device.ImmediateContext.CopySubresourceRegion(texture, 0, 0, 0, 0, source, 0, box);
+            using var context = device.ImmediateContext;
+            context.CopySubresourceRegion(texture, 0, 0, 0, 0, source, 0, box);
             return new OwnedSurface(texture, Direct3DInterop.CreateSurface(texture));
         }
         catch { texture.Dispose(); throw; }
