@@ -1,10 +1,18 @@
+/*
+ * The process-wide entry point for analytics: the desktop window and the command line set Store to
+ * their AppServices' store, and recording code reports through it without holding a reference.
+ * Every call does nothing while Store is null.
+ */
 namespace JijianLuping.Core.Analytics;
 
-// SKELETON: to be written (issue 5).
 internal static class AnalyticsClient
 {
     public static AnalyticsStore? Store { get; set; }
-    public static void Start(bool enabled) => throw new NotImplementedException();
-    public static void Track(string name, string category, Dictionary<string, object?>? properties = null) => throw new NotImplementedException();
-    public static Task FlushAsync() => throw new NotImplementedException();
+
+    public static void Start(bool enabled) => Store?.Start(enabled);
+
+    public static void Track(string name, string category, Dictionary<string, object?>? properties = null) =>
+        Store?.Track(name, category, properties);
+
+    public static Task FlushAsync() => Store?.FlushAsync() ?? Task.CompletedTask;
 }

@@ -54,7 +54,7 @@ internal sealed class ClientContext : IDisposable
         // Redirects are off and every request times out after 8 seconds.
         Http = new(handler ?? new HttpClientHandler { AllowAutoRedirect = false })
         {
-            BaseAddress = new Uri("https://api.recorder.example:18443/api/public/apps/" + AppKey + "/"),
+            BaseAddress = new Uri((Environment.GetEnvironmentVariable("JIJIANLUPING_SERVER") is { Length: > 0 } server ? server.TrimEnd('/') : "https://api.recorder.example:18443") + "/api/public/apps/" + AppKey + "/"),
             Timeout = TimeSpan.FromSeconds(8)
         };
     }
