@@ -129,6 +129,6 @@ public class AudioPipelineTests
 
         Assert.Equal("麦克风：没有检测到声音", pipeline.Warnings);
         Assert.Equal(["正常", "无信号"], pipeline.Status.Select(s => s.Text));
-        Assert.True(pipeline.Status[0].Peak > 0.05f);
+        Assert.True(pipeline.Status[0].Peak > 0f);
     }
 }

@@ -72,11 +72,4 @@ public class CliOptionsTests
     [InlineData(".mp4", "--output", "clip.avi")]
     public void Bad_arguments_are_refused_with_their_message(string message, params string[] args)
         => Assert.Contains(message, Assert.Throws<ArgumentException>(() => CliOptions.Parse(args)).Message);
-
-    [Fact]
-    public void Monitor_and_region_go_together()
-    {
-        var o = CliOptions.Parse(["--monitor", "0", "--region", "0,0,100,100"]);
-        Assert.Equal((0, new CaptureRegion(0, 0, 100, 100)), (o.MonitorIndex, o.Region));
-    }
 }

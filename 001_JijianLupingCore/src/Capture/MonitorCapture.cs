@@ -1,9 +1,11 @@
 /*
  * Captures a monitor or window item with Windows.Graphics.Capture into a free-threaded frame pool.
  * FrameArrived keeps only the newest frame; a frame replaced before anyone took it is disposed and
- * counted as dropped. NextFrameAsync hands that frame to the recorder, waiting briefly for one.
+ * counted as dropped unless it came within 1/fps of the frame last handed out. NextFrameAsync hands
+ * the newest frame to the recorder, at most fps a second, waiting briefly for one.
  * Capture stops on Stop, or by itself when the item closes, which sets StopReason.
  */
+using JijianLuping.Core.Audio;
 using Windows.Graphics;
 using Windows.Graphics.Capture;
 using Windows.Graphics.DirectX;
@@ -24,16 +26,21 @@ internal sealed class MonitorCapture : IDisposable
     private volatile bool _stopped;
     private volatile string? _stopReason;
     private long _dropped;
+    /// <summary>1/fps in 100 ns ticks.</summary>
+    private readonly long _interval;
+    /// <summary>SystemRelativeTime ticks from which a frame is due: the last frame handed out plus 1/fps.</summary>
+    private long _due;
 
     /// <summary>
     /// The pool keeps the item's initial size for the whole recording, because the recorder crops a
-    /// fixed region of it. fps is not needed here: the recorder pulls the newest frame at its own
-    /// pace, and the frame-interval setting does not exist on the Windows versions targeted.
+    /// fixed region of it. The frame-interval setting does not exist on the Windows versions targeted,
+    /// so NextFrameAsync paces the frames it hands out to fps a second.
     /// </summary>
     public MonitorCapture(IDirect3DDevice device, GraphicsCaptureItem item, bool captureCursor, uint fps)
     {
         _item = item;
         Size = item.Size;
+        _interval = TimeSpan.TicksPerSecond / fps;
         _pool = Direct3D11CaptureFramePool.CreateFreeThreaded(device, DirectXPixelFormat.B8G8R8A8UIntNormalized, 2, Size);
         _session = _pool.CreateCaptureSession(item);
         _session.IsCursorCaptureEnabled = captureCursor;
@@ -77,13 +84,27 @@ internal sealed class MonitorCapture : IDisposable
     }
 
     /// <summary>
-    /// Returns the newest frame not yet taken, waiting up to timeoutMs for one. Null means none came
-    /// in time, capture stopped, or the token was cancelled; cancellation is not thrown, so the
-    /// recorder can finish its streams. The caller disposes the frame.
+    /// Returns the newest frame not yet taken, waiting up to timeoutMs for one. Asked sooner than 1/fps
+    /// after the frame it last handed out, it first waits out the rest of that interval; a due frame
+    /// arriving, Stop or the token ends that wait. Null means none came in time, capture stopped, or
+    /// the token was cancelled; cancellation is not thrown, so the recorder can finish its streams.
+    /// The caller disposes the frame.
     /// </summary>
     public async Task<Direct3D11CaptureFrame?> NextFrameAsync(CancellationToken token, int timeoutMs)
     {
         Task wait;
+        for (; ; )
+        {
+            long rest;
+            lock (_lock)
+            {
+                rest = _due - RecordingClock.NowTicks();
+                if (rest <= 0 || _stopped || token.IsCancellationRequested || _pending?.SystemRelativeTime.Ticks >= _due) break;
+                wait = (_waiter ??= new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously)).Task;
+            }
+            // Rounded up to whole milliseconds, so a rest under 1 ms does not spin.
+            await Task.WhenAny(wait, Task.Delay((int)((rest + TimeSpan.TicksPerMillisecond - 1) / TimeSpan.TicksPerMillisecond), token)).ConfigureAwait(false);
+        }
         lock (_lock)
         {
             if (_pending is not null || _stopped) return Take();
@@ -99,6 +120,7 @@ internal sealed class MonitorCapture : IDisposable
     {
         var frame = _pending;
         _pending = null;
+        if (frame is not null) _due = frame.SystemRelativeTime.Ticks + _interval;
         return frame;
     }
 
@@ -113,7 +135,12 @@ internal sealed class MonitorCapture : IDisposable
             if (_stopped) replaced = frame;
             else
             {
-                if (_pending is not null) { replaced = _pending; Interlocked.Increment(ref _dropped); }
+                if (_pending is not null)
+                {
+                    replaced = _pending;
+                    // A frame that came within 1/fps of the last one handed out was not due.
+                    if (replaced.SystemRelativeTime.Ticks >= _due) Interlocked.Increment(ref _dropped);
+                }
                 _pending = frame;
                 waiter = _waiter; _waiter = null;
             }
