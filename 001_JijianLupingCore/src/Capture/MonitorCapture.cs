@@ -2,7 +2,7 @@
  * Captures a monitor or window item with Windows.Graphics.Capture into a free-threaded frame pool.
  * FrameArrived keeps only the newest frame; a frame replaced before anyone took it is disposed and
  * counted as dropped unless it came within 1/fps of the frame last handed out. NextFrameAsync hands
- * the newest frame to the recorder, at most fps a second, waiting briefly for one.
+ * the newest due frame to the recorder, at most fps a second, waiting briefly for one.
  * Capture stops on Stop, or by itself when the item closes, which sets StopReason.
  */
 using JijianLuping.Core.Audio;
@@ -84,36 +84,40 @@ internal sealed class MonitorCapture : IDisposable
     }
 
     /// <summary>
-    /// Returns the newest frame not yet taken, waiting up to timeoutMs for one. Asked sooner than 1/fps
-    /// after the frame it last handed out, it first waits out the rest of that interval; a due frame
-    /// arriving, Stop or the token ends that wait. Null means none came in time, capture stopped, or
-    /// the token was cancelled; cancellation is not thrown, so the recorder can finish its streams.
-    /// The caller disposes the frame.
+    /// Returns the newest frame not yet taken. Asked sooner than 1/fps after the frame it last handed
+    /// out, it waits out the rest of that interval; a due frame arriving ends the wait at once. Then it
+    /// waits up to timeoutMs for a due frame and, failing one, returns the newest it has, so the last
+    /// picture of a screen that stopped changing is not lost. Null means none came in time, capture
+    /// stopped, or the token was cancelled; cancellation is not thrown, so the recorder can finish its
+    /// streams. The caller disposes the frame.
     /// </summary>
     public async Task<Direct3D11CaptureFrame?> NextFrameAsync(CancellationToken token, int timeoutMs)
     {
-        Task wait;
+        long until = 0;
         for (; ; )
         {
+            Task wait;
             long rest;
             lock (_lock)
             {
-                rest = _due - RecordingClock.NowTicks();
-                if (rest <= 0 || _stopped || token.IsCancellationRequested || _pending?.SystemRelativeTime.Ticks >= _due) break;
-                wait = (_waiter ??= new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously)).Task;
+                if (_stopped || token.IsCancellationRequested || _pending is not null && IsDue(_pending)) return Take();
+                long now = RecordingClock.NowTicks();
+                if (now >= _due && until == 0) until = now + timeoutMs * TimeSpan.TicksPerMillisecond;
+                rest = (now < _due ? _due : until) - now;
+                if (rest <= 0) return Take();
+                _waiter ??= new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+                wait = _waiter.Task;
             }
             // Rounded up to whole milliseconds, so a rest under 1 ms does not spin.
             await Task.WhenAny(wait, Task.Delay((int)((rest + TimeSpan.TicksPerMillisecond - 1) / TimeSpan.TicksPerMillisecond), token)).ConfigureAwait(false);
         }
-        lock (_lock)
-        {
-            if (_pending is not null || _stopped) return Take();
-            _waiter ??= new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-            wait = _waiter.Task;
-        }
-        await Task.WhenAny(wait, Task.Delay(timeoutMs, token)).ConfigureAwait(false);
-        lock (_lock) return Take();
     }
+
+    /// <summary>
+    /// Called with the lock held. A frame is due at 1/fps after the last one handed out, less 1 ms of
+    /// timestamp jitter, so a 60 Hz display recorded at 30 fps gives every second frame.
+    /// </summary>
+    private bool IsDue(Direct3D11CaptureFrame frame) => frame.SystemRelativeTime.Ticks >= _due - TimeSpan.TicksPerMillisecond;
 
     /// <summary>Called with the lock held.</summary>
     private Direct3D11CaptureFrame? Take()
@@ -139,7 +143,7 @@ internal sealed class MonitorCapture : IDisposable
                 {
                     replaced = _pending;
                     // A frame that came within 1/fps of the last one handed out was not due.
-                    if (replaced.SystemRelativeTime.Ticks >= _due) Interlocked.Increment(ref _dropped);
+                    if (IsDue(replaced)) Interlocked.Increment(ref _dropped);
                 }
                 _pending = frame;
                 waiter = _waiter; _waiter = null;
