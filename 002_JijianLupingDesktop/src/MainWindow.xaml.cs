@@ -653,7 +653,7 @@ public partial class MainWindow : Window
             RecordingResult result = await Task.Run(() => _session.RunAsync(options, log));
             StatusText.Text = $"已保存 · {result.Width} × {result.Height} · {result.Duration.TotalSeconds:F1} 秒 · 声音：{result.Audio}";
             TimerText.Text = result.Duration.ToString(@"hh\:mm\:ss");
-            if (result.Notice is not null)
+            if (result.Notice is { Length: > 0 })
                 Notice(result.Notice);
         }
         catch (OperationCanceledException)

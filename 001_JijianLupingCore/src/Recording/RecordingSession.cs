@@ -145,7 +145,7 @@ internal sealed class RecordingSession : IDisposable
                      capture.DroppedFrames,
                      recorder.Width, recorder.Height,
                      audio.Describe(),
-                     notice);
+                     notice ?? "");
         }
         finally
         {
