@@ -37,7 +37,7 @@ public partial class MainWindow : Window
     /// The running level test, if any. It is kept apart from _session, and UpdateAudioMeters reads
     /// the session's status first when both exist.
     /// </summary>
-    Core.Audio.AudioPipeline _audioTest;
+    AudioPipeline _audioTest;
     /// <summary>
     /// Counter bumped by every start and stop of a test. A test that finishes opening after being
     /// stopped sees a newer value and disposes itself instead of becoming current.
@@ -174,7 +174,7 @@ public partial class MainWindow : Window
         MicrophoneAudioMeter.Value = 0;
         SystemAudioStatus.Text = "系统声音 · " + (SystemDeviceBox.IsEnabled ? "尚未检测" : "未开启");
         MicrophoneAudioStatus.Text = "麦克风 · " + (MicrophoneDeviceBox.IsEnabled ? "尚未检测" : "未开启");
-        AudioHint.Text = SelectedAudio == Core.Audio.AudioSources.None
+        AudioHint.Text = SelectedAudio == AudioSources.None
             ? "当前选择不录声音，成片不会有音轨。"
             : "点击“检测声音”，播放电脑声音或对麦克风说话，确认电平有变化后开始录制。";
     }
@@ -197,7 +197,7 @@ public partial class MainWindow : Window
         _audioTestOpening = true;
         TestAudioButton.Content = "停止检测";
         AudioHint.Text = "正在连接所选设备…";
-        var test = new Core.Audio.AudioPipeline(new Core.Audio.RecordingClock(), SelectedAudio,
+        var test = new AudioPipeline(new RecordingClock(), SelectedAudio,
             SelectedSystemDeviceId, SelectedMicrophoneDeviceId);
         try
         {
@@ -571,7 +571,7 @@ public partial class MainWindow : Window
         StopAudioTest();
         _player?.PausePlayback();
         UiLog? log = null;
-        bool hotkeyRegistered = false;
+        bool markerWritten = false;
         try
         {
             // Auto-stop minutes are parsed with the invariant culture and must lie in 0..1440. A
@@ -629,19 +629,19 @@ public partial class MainWindow : Window
             _countdown.Token.ThrowIfCancellationRequested();
             // Service state may have changed during the countdown, so the block reason is checked
             // again right before capture starts.
-            string? deviceRisk = Services.StartBlockReason;
-            if (deviceRisk is not null)
-                throw new InvalidOperationException(deviceRisk);
+            string? blockReason = Services.StartBlockReason;
+            if (blockReason is not null)
+                throw new InvalidOperationException(blockReason);
 
             _session = new RecordingSession();
             _toolbar = new RecordingToolbar(PauseOrResume, StopRecording, ShowMain);
             _toolbar.Show();
             Directory.CreateDirectory(DesktopSettings.DataDirectory);
-            // Writes the marker with the output path and start time. hotkeyRegistered is set only
+            // Writes the marker with the output path and start time. markerWritten is set only
             // after this succeeds, and finally deletes the marker only when it is true.
             File.WriteAllText(DesktopSettings.Marker,
                 System.Text.Json.JsonSerializer.Serialize(new { output, startedAt = DateTimeOffset.Now }));
-            hotkeyRegistered = true;
+            markerWritten = true;
             RecordButton.Content = "■  停止并保存";
             StatusText.Text = "正在启动录制…";
             // The main window is minimized during capture. The toolbar offers pause, stop and a
@@ -670,7 +670,7 @@ public partial class MainWindow : Window
         finally
         {
             log?.Dispose();
-            if (hotkeyRegistered)
+            if (markerWritten)
             {
                 try { File.Delete(DesktopSettings.Marker); } catch { }
             }
