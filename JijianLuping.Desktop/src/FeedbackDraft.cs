@@ -1,7 +1,6 @@
 /*
  * Holds an immutable feedback draft: an Id with its content and contact text.
  */
-using System.Text.Json;
 
 namespace JijianLuping.Desktop;
 

@@ -106,7 +106,7 @@ internal sealed class Mp4Recorder
 
         // HD1080p only seeds the profile; size, bitrate, frame rate and aspect ratio are all
         // overwritten below.
-        MediaEncodingProfile profile = MediaEncodingProfile.CreateMp4(Windows.Media.MediaProperties.VideoEncodingQuality.HD1080p);
+        MediaEncodingProfile profile = MediaEncodingProfile.CreateMp4(VideoEncodingQuality.HD1080p);
         profile.Video!.Width = (uint)Width; profile.Video.Height = (uint)Height;
         profile.Video.Bitrate = bitrate;
         profile.Video.FrameRate.Numerator = fps; profile.Video.FrameRate.Denominator = 1;

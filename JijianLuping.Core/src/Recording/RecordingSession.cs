@@ -123,15 +123,15 @@ internal sealed class RecordingSession : IDisposable
             // whenever recording throws.
             success = true;
 
-        // 组一句收尾说明：WARP 降级 + 捕获意外结束 + 音频降级，任意组合都行
-        string? notice = capture.StopReason;
+            // 组一句收尾说明：WARP 降级 + 捕获意外结束 + 音频降级，任意组合都行
+            string? notice = capture.StopReason;
             if (warp)
             {
                 // Where drops a null StopReason, so no empty first line appears in the notice.
                 notice = string.Join("\n", new[] { notice, "正在使用软件图形设备，较高画质可能影响性能。" }.Where(x => x is not null));
             }
 
-        string? audioWarn = audio.Warnings;
+            string? audioWarn = audio.Warnings;
             if (audioWarn is { Length: > 0 })
             {
                 notice = string.Join("\n", new[] { notice, audioWarn }.Where(x => x is not null));
